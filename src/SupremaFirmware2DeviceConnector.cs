@@ -558,6 +558,7 @@ namespace SupremaFirmware2DeviceConnector
                     throw new Exception();
                 }
 
+                StartRealTimeReads();
                 return true;
             }
             catch (Exception ex)
@@ -704,6 +705,7 @@ namespace SupremaFirmware2DeviceConnector
                     throw new Exception();
                 }
 
+                StartRealTimeReads();
                 return dt_userData;
             }
             catch (Exception ex)
@@ -773,6 +775,10 @@ namespace SupremaFirmware2DeviceConnector
         {
             DataTable dt_userData = AccessUtils.AccessUtils.GenerateUserInformationTable();
             DataTable dtFingers = AccessUtils.AccessUtils.GenerateFingerTable();
+
+            foreach (DataRow row in BuildAllUserInfoTable(true, false).Rows)
+                if (row[0].ToString() == ID.ToString())
+                    dt_userData.ImportRow(row);
 
             return dt_userData;
         }
@@ -1206,6 +1212,7 @@ namespace SupremaFirmware2DeviceConnector
                 hexValue = hexValue.Substring(hexValue.Length - 8, 8);
                 cardIDNumber = (UInt32)long.Parse(hexValue, System.Globalization.NumberStyles.HexNumber);
 
+                StartRealTimeReads();
                 return cardIDNumber + ";" + result;
             }
             catch (Exception ex)

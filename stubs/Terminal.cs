@@ -1,4 +1,4 @@
-// Stand-in for the Suprema terminal behind the BioStar 2 SDK (not a real device): one terminal a
+// Stand-in for the Suprema terminal behind the BioStar 2 SDK (not a real device): one terminal per
 // IP address, kept in memory for the process, and the person at it (Terminal) for the example and
 // the tests.
 using System;

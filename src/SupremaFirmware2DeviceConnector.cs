@@ -107,6 +107,11 @@ namespace SupremaFirmware2DeviceConnector
                 }
 
                 result = (BS2ErrorCode)API.BS2_GetDeviceInfo(_sdkContext, deviceID, out deviceInfo);
+                if (result != BS2ErrorCode.BS_SDK_SUCCESS)
+                {
+                    API.BS2_DisconnectDevice(_sdkContext, deviceID);
+                    throw new Exception("BS2_GetDeviceInfo");
+                }
 
                 _connected = true;
 
@@ -458,9 +463,9 @@ namespace SupremaFirmware2DeviceConnector
                 System.Array.Clear(userBlob[0].photo.data, 0, 16384);
 
                 System.Array.Clear(userBlob[0].pin, 0, 32);
-                if (Convert.ToBoolean(this.deviceInfo.pinSupported))
+                if (Convert.ToBoolean(this.deviceInfo.pinSupported) && password != 0)
                 {
-                    byte[] newPasswordArray = BitConverter.GetBytes(password);
+                    byte[] newPasswordArray = Encoding.ASCII.GetBytes(password.ToString());
                     System.Array.Copy(newPasswordArray, userBlob[0].pin, newPasswordArray.Length);
                 }
 
@@ -693,7 +698,8 @@ namespace SupremaFirmware2DeviceConnector
                         else
                         {
                             Console.WriteLine("Got error({0}).", result);
-                            break;
+                            API.BS2_ReleaseObject(userList);
+                            throw new Exception();
                         }
                     }
 
@@ -853,7 +859,7 @@ namespace SupremaFirmware2DeviceConnector
                     if (result != BS2ErrorCode.BS_SDK_SUCCESS)
                     {
                         Console.WriteLine("Got error({0}).", result);
-                        break;
+                        throw new Exception();
                     }
 
                     if (outNumEventLogs != 0)

@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -130,8 +129,7 @@ namespace SupremaFirmware2DeviceConnector.Tests
         {
             SupremaFirmware2DeviceConnector device = Connected("127.0.1.5");
             byte[] templates = Finger(1).Concat(Finger(1)).Concat(Finger(2)).Concat(Finger(2)).ToArray();
-            int pin = BitConverter.ToInt32(Encoding.ASCII.GetBytes("4321"), 0);
-            Assert.True(device.SetCompleteUserInfo(11, "Ana", pin, true, 0, 123456, 2, templates, 0, null));
+            Assert.True(device.SetCompleteUserInfo(11, "Ana", 4321, true, 0, 123456, 2, templates, 0, null));
             Assert.True(device.SetCompleteUserInfo(12, "Rui", 0, true, 0, 654321, 0, new byte[0], 0, 1, null));
 
             DataTable users = device.GetAllUserInfo();
@@ -146,6 +144,7 @@ namespace SupremaFirmware2DeviceConnector.Tests
             Assert.Equal(768, fingers.Rows[1][2]);
             Assert.Equal(templates.Skip(768).ToArray(), (byte[])fingers.Rows[1][3]);
             Assert.Equal("654321", users.Rows[1][5]);
+            Assert.Equal("", users.Rows[1][2]);
             Assert.Equal(2, device.GetAllUserInfo(true, false, false).Rows.Count);
         }
 
@@ -204,6 +203,10 @@ namespace SupremaFirmware2DeviceConnector.Tests
             Assert.Equal("51", row[0]);
             Assert.InRange((DateTime.Now - (DateTime)row[4]).TotalSeconds, -5, 5);
             Assert.Equal("51", ((DataRow)Assert.Single(device.GetNewRecords().Rows))[0]);
+
+            device.Disconnect();
+            Assert.Null(device.GetGeneralLogData(false, DateTime.Now, DateTime.Now));
+            Assert.Equal("GENERAL_LOG", errors.Last());
         }
 
         [Fact]

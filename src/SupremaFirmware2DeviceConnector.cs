@@ -954,7 +954,7 @@ namespace SupremaFirmware2DeviceConnector
                         API.BS2_ReleaseObject(list);
                     }
 
-                    if (outNumEventLogs < 1024)
+                    if (outNumEventLogs < numberOfLogs)
                     {
                         break;
                     }

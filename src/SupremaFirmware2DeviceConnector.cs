@@ -416,15 +416,15 @@ namespace SupremaFirmware2DeviceConnector
                 string temp = enrollNumber.ToString();
                 byte[] buffer = Encoding.UTF8.GetBytes(temp);
                 System.Array.Copy(buffer, userInfo.userID, buffer.Length);
-                userInfo.formatVersion = Convert.ToByte(0);
-                userInfo.flag = Convert.ToByte(0);
-                userInfo.version = Convert.ToUInt16(0);
-                userInfo.fingerChecksum = Convert.ToUInt32(0);
-                userInfo.faceChecksum = Convert.ToUInt32(0);
+                userInfo.formatVersion = 0;
+                userInfo.flag = 0;
+                userInfo.version = 0;
+                userInfo.fingerChecksum = 0;
+                userInfo.faceChecksum = 0;
 
                 if (Convert.ToBoolean(this.deviceInfo.cardSupported) && RFIDCardnumber != 0)
                 {
-                    userInfo.numCards = Convert.ToByte(1);
+                    userInfo.numCards = 1;
                 } else {
                     userInfo.numCards = 0;
                 }
@@ -447,10 +447,10 @@ namespace SupremaFirmware2DeviceConnector
 
                 userBlob[0].setting.startTime = Convert.ToUInt32(Util.ConvertToUnixTimestamp(DateTime.Now.AddDays(-1)));
                 userBlob[0].setting.endTime = Convert.ToUInt32(Util.ConvertToUnixTimestamp(DateTime.Now.AddYears(10)));
-                userBlob[0].setting.fingerAuthMode = Convert.ToByte(0xff);
-                userBlob[0].setting.cardAuthMode = Convert.ToByte(0xff);
-                userBlob[0].setting.idAuthMode = Convert.ToByte(0xfe);
-                userBlob[0].setting.securityLevel = Convert.ToByte(3); //Default like in facestation
+                userBlob[0].setting.fingerAuthMode = 0xff;
+                userBlob[0].setting.cardAuthMode = 0xff;
+                userBlob[0].setting.idAuthMode = 0xfe;
+                userBlob[0].setting.securityLevel = 3; //Default like in facestation
 
                 System.Array.Clear(userBlob[0].name, 0, 192);
                 if (Convert.ToBoolean(this.deviceInfo.userNameSupported))
@@ -471,7 +471,7 @@ namespace SupremaFirmware2DeviceConnector
 
                 if (userInfo.numCards > 0)
                 {
-                    userBlob[0].setting.cardAuthMode = Convert.ToByte(2);
+                    userBlob[0].setting.cardAuthMode = 2;
                     userBlob[0].cardObjs = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BS2CSNCard)) * userInfo.numCards);
 
                     IntPtr ptrForUnmanagedMemory = userBlob[0].cardObjs;
@@ -487,7 +487,7 @@ namespace SupremaFirmware2DeviceConnector
                     for (int i = 0; i < numChars; i += 2)
                         bytes[i / 2] = Convert.ToByte(hexValue.Substring(i, 2), 16);
 
-                    byte type = Convert.ToByte(0x2A);
+                    byte type = 0x2A;
                     byte size = Convert.ToByte(bytes.Length);
 
                     Marshal.WriteByte(ptrForUnmanagedMemory, type);
@@ -505,7 +505,7 @@ namespace SupremaFirmware2DeviceConnector
 
                 if (userInfo.numFingers > 0)
                 {
-                    userBlob[0].setting.fingerAuthMode = Convert.ToByte(0);
+                    userBlob[0].setting.fingerAuthMode = 0;
                     userBlob[0].fingerObjs = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BS2Fingerprint)) * userInfo.numFingers);
 
                     IntPtr ptrForUnmanagedMemory = userBlob[0].fingerObjs;
@@ -513,7 +513,7 @@ namespace SupremaFirmware2DeviceConnector
                     for (int i = 0; i < userInfo.numFingers; i++)
                     {
                         byte type = Convert.ToByte(i);
-                        byte size = Convert.ToByte(0);
+                        byte size = 0;
 
                         Marshal.WriteByte(ptrForUnmanagedMemory, type);
                         ptrForUnmanagedMemory += 1;
@@ -690,7 +690,7 @@ namespace SupremaFirmware2DeviceConnector
                                 string tempUserId = Encoding.ASCII.GetString(users[i].user.userID);
                                 string userId = tempUserId.TrimEnd('\0');
 
-                                dt_userData.Rows.Add(userId, string.Empty, userPassword, 0, Convert.ToBoolean(true), cardNumber, dtFingers.Copy(), true, accessGroupID, new DataTable(), new DataTable());
+                                dt_userData.Rows.Add(userId, string.Empty, userPassword, 0, true, cardNumber, dtFingers.Copy(), true, accessGroupID, new DataTable(), new DataTable());
                             }
 
                             idPtr += (int)numUsersToGet * 32;

@@ -413,8 +413,7 @@ namespace SupremaFirmware2DeviceConnector
                 
                 Array.Clear(userInfo.userID, 0, 32);
 
-                string temp = enrollNumber.ToString();
-                byte[] buffer = Encoding.UTF8.GetBytes(temp);
+                byte[] buffer = Encoding.UTF8.GetBytes(enrollNumber.ToString());
                 System.Array.Copy(buffer, userInfo.userID, buffer.Length);
                 userInfo.formatVersion = 0;
                 userInfo.flag = 0;
@@ -632,8 +631,7 @@ namespace SupremaFirmware2DeviceConnector
 
                 IntPtr userList = IntPtr.Zero;
                 uint userCount = 0;
-                API.IsAcceptableUserID IsAcceptableUserID = null;
-                BS2ErrorCode result = (BS2ErrorCode)API.BS2_GetUserList(_sdkContext, deviceID, out userList, out userCount, IsAcceptableUserID);
+                BS2ErrorCode result = (BS2ErrorCode)API.BS2_GetUserList(_sdkContext, deviceID, out userList, out userCount, null);
                 if (result == BS2ErrorCode.BS_SDK_SUCCESS && userCount != 0)
                 {
                     IntPtr idPtr = userList;
@@ -687,8 +685,7 @@ namespace SupremaFirmware2DeviceConnector
                                     cardNumber = "";
                                 }
 
-                                string tempUserId = Encoding.ASCII.GetString(users[i].user.userID);
-                                string userId = tempUserId.TrimEnd('\0');
+                                string userId = Encoding.ASCII.GetString(users[i].user.userID).TrimEnd('\0');
 
                                 dt_userData.Rows.Add(userId, string.Empty, userPassword, 0, true, cardNumber, dtFingers.Copy(), true, accessGroupID, new DataTable(), new DataTable());
                             }
@@ -780,7 +777,6 @@ namespace SupremaFirmware2DeviceConnector
         private DataTable ReadUser(UInt32 ID)
         {
             DataTable dt_userData = AccessUtils.AccessUtils.GenerateUserInformationTable();
-            DataTable dtFingers = AccessUtils.AccessUtils.GenerateFingerTable();
 
             foreach (DataRow row in BuildAllUserInfoTable(true, false).Rows)
                 if (row[0].ToString() == ID.ToString())
@@ -1530,9 +1526,6 @@ namespace SupremaFirmware2DeviceConnector
             try
             {
                 BS2FingerprintTemplateFormatEnum templateFormat = BS2FingerprintTemplateFormatEnum.FORMAT_SUPREMA;
-                string key = string.Empty;
-                Byte[] templateBytesRec = new Byte[TEMPLATE_SIZE];
-                
                 _templateFinal = new Byte[TEMPLATE_SIZE * 2];
 
                 BS2FingerprintConfig fpConfig;

@@ -1053,13 +1053,13 @@ namespace SupremaFirmware2DeviceConnector
                     case BS2EventCodeEnum.IDENTIFY_DURESS:
 
 
-                        DateTime dtMovtime = Util.ConvertFromUnixTimestamp(eventLog.dateTime);
+                        DateTime movTime = Util.ConvertFromUnixTimestamp(eventLog.dateTime);
 
                         string userId = Encoding.ASCII.GetString(eventLog.userID).TrimEnd('\0');
 
                         if (userId.Length > 0)
                         {
-                            UserVerify(this, new DeviceConnVerifyEventArgs(_idDevice, _name, _ip, Convert.ToInt32(userId), Convert.ToInt32(accessCode), dtMovtime, 1, "-1", "-1", Convert.ToInt32(auxFuncKey), -1));
+                            UserVerify(this, new DeviceConnVerifyEventArgs(_idDevice, _name, _ip, Convert.ToInt32(userId), Convert.ToInt32(accessCode), movTime, 1, "-1", "-1", Convert.ToInt32(auxFuncKey), -1));
                         }
 
                         break;
@@ -1194,18 +1194,18 @@ namespace SupremaFirmware2DeviceConnector
                 UInt32 cardIDNumber = 0;
                 int result = 0;
 
-                BS2ErrorCode resultFinger;
+                BS2ErrorCode resultCard;
 
                 cbCardOnReadyToScan = new API.OnReadyToScan(ReadyToScanForCard);
 
                 LogMessage("Trying to scan card.");
 
                 BS2Card newCardInfo;
-                resultFinger = (BS2ErrorCode)API.BS2_ScanCard(_sdkContext, deviceID, out newCardInfo, cbCardOnReadyToScan);
+                resultCard = (BS2ErrorCode)API.BS2_ScanCard(_sdkContext, deviceID, out newCardInfo, cbCardOnReadyToScan);
 
-                if (resultFinger != BS2ErrorCode.BS_SDK_SUCCESS)
+                if (resultCard != BS2ErrorCode.BS_SDK_SUCCESS)
                 {
-                    throw new Exception("Error API.BS2_ScanCard : " + resultFinger);
+                    throw new Exception("Error API.BS2_ScanCard : " + resultCard);
                 }
 
                 BS2CSNCard entry = Util.ConvertTo<BS2CSNCard>(newCardInfo.cardUnion);

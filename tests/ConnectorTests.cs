@@ -10,7 +10,7 @@ using Xunit;
 namespace SupremaFirmware2DeviceConnector.Tests
 {
     /// <summary>
-    /// One test a job of the connector (../shared/JOBS.md), then the branches the jobs rest on,
+    /// One test for each task the host gives the connector, then the branches those tasks rest on,
     /// run on the stand-in terminal of stubs/: a loopback IP of its own for each test.
     /// </summary>
     public class ConnectorTests
@@ -46,7 +46,7 @@ namespace SupremaFirmware2DeviceConnector.Tests
         }
 
         [Fact]
-        public void Job01_ConnectEthernet_RaisesConnectedAndStartsLiveLog_AnAddressThatIsNotAnIPFails()
+        public void ConnectEthernet_RaisesConnectedAndStartsLiveLog_AnAddressThatIsNotAnIPFails()
         {
             SupremaFirmware2DeviceConnector device = Connected("127.0.1.1");
             Assert.Equal(new[] { "1" }, connected);
@@ -62,7 +62,7 @@ namespace SupremaFirmware2DeviceConnector.Tests
         }
 
         [Fact]
-        public void Job02_Disconnect_RaisesDisconnected_WhenItFailsRaisesAnError()
+        public void Disconnect_RaisesDisconnected_WhenItFailsRaisesAnError()
         {
             SupremaFirmware2DeviceConnector device = Connected("127.0.1.2");
             Assert.True(device.Disconnect());
@@ -73,7 +73,7 @@ namespace SupremaFirmware2DeviceConnector.Tests
         }
 
         [Fact]
-        public void Job03_CheckConnection_DirectMode_TrueWhileTheTerminalAnswers()
+        public void CheckConnection_DirectMode_TrueWhileTheTerminalAnswers()
         {
             SupremaFirmware2DeviceConnector device = Connected("127.0.1.3");
             Assert.True(device.CheckConnection());
@@ -82,7 +82,7 @@ namespace SupremaFirmware2DeviceConnector.Tests
         }
 
         [Fact]
-        public void Job03_CheckConnection_ServerMode_StartsTheServerAndSeesTheTerminalsConnection()
+        public void CheckConnection_ServerMode_StartsTheServerAndSeesTheTerminalsConnection()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -109,7 +109,7 @@ namespace SupremaFirmware2DeviceConnector.Tests
         }
 
         [Fact]
-        public void Job04_SetDeviceTime_ShiftsByTheZoneLessTheMachinesOffset_OtherValuesKeepLocalTime()
+        public void SetDeviceTime_ShiftsByTheZoneLessTheMachinesOffset_OtherValuesKeepLocalTime()
         {
             SupremaFirmware2DeviceConnector device = Connected("127.0.1.4");
             device.SetCompleteUserInfo(5, "Rui", 0, true, 0, 500, 0, new byte[0], 0, null);
@@ -125,7 +125,7 @@ namespace SupremaFirmware2DeviceConnector.Tests
         }
 
         [Fact]
-        public void Job05_06_SetCompleteUserInfo_ThenGetAllUserInfo_GivesARowPerUser()
+        public void SetCompleteUserInfo_ThenGetAllUserInfo_GivesARowPerUser()
         {
             SupremaFirmware2DeviceConnector device = Connected("127.0.1.5");
             byte[] templates = Finger(1).Concat(Finger(1)).Concat(Finger(2)).Concat(Finger(2)).ToArray();
@@ -161,7 +161,7 @@ namespace SupremaFirmware2DeviceConnector.Tests
         }
 
         [Fact]
-        public void Job07_GetUserInfo_GivesThatUsersRow_NoRowWhenAbsent()
+        public void GetUserInfo_GivesThatUsersRow_NoRowWhenAbsent()
         {
             SupremaFirmware2DeviceConnector device = Connected("127.0.1.7");
             byte[] template = Finger(3).Concat(Finger(3)).ToArray();
@@ -177,7 +177,7 @@ namespace SupremaFirmware2DeviceConnector.Tests
         }
 
         [Fact]
-        public void Job08_DeleteEnrollData_RemovesTheUser_AnAbsentUserFailsNamingIt()
+        public void DeleteEnrollData_RemovesTheUser_AnAbsentUserFailsNamingIt()
         {
             SupremaFirmware2DeviceConnector device = Connected("127.0.1.8");
             device.SetCompleteUserInfo(41, "Ana", 0, true, 0, 4100, 0, new byte[0], 0, null);
@@ -190,7 +190,7 @@ namespace SupremaFirmware2DeviceConnector.Tests
         }
 
         [Fact]
-        public void Job09_GetGeneralLogData_KeepsOnlyVerifyEventsThatNameAUser()
+        public void GetGeneralLogData_KeepsOnlyVerifyEventsThatNameAUser()
         {
             SupremaFirmware2DeviceConnector device = Connected("127.0.1.9");
             device.SetCompleteUserInfo(51, "Ana", 0, true, 0, 5100, 0, new byte[0], 0, null);
@@ -210,7 +210,7 @@ namespace SupremaFirmware2DeviceConnector.Tests
         }
 
         [Fact]
-        public void Job10_LiveEvents_KnownCardRaisesUserVerify_AlsoAfterWritingAndReading_NoneForUnknownOrStopped()
+        public void LiveEvents_KnownCardRaisesUserVerify_AlsoAfterWritingAndReading_NoneForUnknownOrStopped()
         {
             const string ip = "127.0.1.10";
             SupremaFirmware2DeviceConnector device = Connected(ip);
@@ -233,7 +233,7 @@ namespace SupremaFirmware2DeviceConnector.Tests
         }
 
         [Fact]
-        public void Job11_ReadCardWithReturn_GivesTheCard_NoCardGivesEmptyAndReadCard()
+        public void ReadCardWithReturn_GivesTheCard_NoCardGivesEmptyAndReadCard()
         {
             SupremaFirmware2DeviceConnector device = Connected("127.0.1.11");
             Terminal.PresentCard("127.0.1.11", 123456);
@@ -244,7 +244,7 @@ namespace SupremaFirmware2DeviceConnector.Tests
         }
 
         [Fact]
-        public void Job12_StartEnrollWithReturn_TwoScansOfOneFinger_ASmudgedScanIsRepeated()
+        public void StartEnrollWithReturn_TwoScansOfOneFinger_ASmudgedScanIsRepeated()
         {
             SupremaFirmware2DeviceConnector device = Connected("127.0.1.12");
             Terminal.PlaceFinger("127.0.1.12", Finger(4));
@@ -267,7 +267,7 @@ namespace SupremaFirmware2DeviceConnector.Tests
         }
 
         [Fact]
-        public void Job13_ClearLog_EmptiesTheLog_ClearAllData_EmptiesLogAndUsers()
+        public void ClearLog_EmptiesTheLog_ClearAllData_EmptiesLogAndUsers()
         {
             SupremaFirmware2DeviceConnector device = Connected("127.0.1.14");
             device.SetCompleteUserInfo(71, "Ana", 0, true, 0, 7100, 0, new byte[0], 0, null);
@@ -284,7 +284,7 @@ namespace SupremaFirmware2DeviceConnector.Tests
         }
 
         [Fact]
-        public void Job14_Restart_DropsTheConnectionUntilConnectEthernet_CallsFailMeanwhile()
+        public void Restart_DropsTheConnectionUntilConnectEthernet_CallsFailMeanwhile()
         {
             SupremaFirmware2DeviceConnector device = Connected("127.0.1.15");
             Assert.True(device.Restart());
@@ -298,7 +298,7 @@ namespace SupremaFirmware2DeviceConnector.Tests
         }
 
         [Fact]
-        public void Job15_DecliningMembers_DoAsTheFileWritesThem()
+        public void UnsupportedMembers_RaiseAnErrorOrThrowNotSupported()
         {
             SupremaFirmware2DeviceConnector device = Connector("127.0.1.16");
             Assert.False(device.ConnectCOM());
